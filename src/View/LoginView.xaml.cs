@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace CaptureMe.View
+{
+    /// <summary>
+    /// LoginView.xaml の相互作用ロジック
+    /// </summary>
+    public partial class LoginView : UserControl
+    {
+        /// <summary>
+        /// Loads the empty grid declared in the XAML.
+        /// </summary>
+        public LoginView()
+        {
+            InitializeComponent();
+        }
+    }
+}
