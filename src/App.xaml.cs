@@ -38,6 +38,8 @@ namespace CaptureMe
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            MainWindow = new MainWindow();
+            MainWindow.Show();
             if (MainWindow != null)
                 MainWindow.KeyUp += OnKeyUp;
         }
