@@ -23,7 +23,7 @@ namespace CaptureMe.Utilities
         }
 
         private int _count = 1;
-        private string RecordFolderPath
+        internal string RecordFolderPath
         {
             get { return Path.Combine("temp", "record"); }
         }

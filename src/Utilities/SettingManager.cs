@@ -218,6 +218,7 @@ namespace CaptureMe.Utilities
                 CheckExist();
                 using (var file = new StreamWriter(SettingFIlePath, false))
                 {
+                    file.WriteLine("{0}={1}", OrientationHeader, IsPortrait ? "1" : "0");
                     file.WriteLine("{0}={1}", CameraNameHeader, CameraName ?? string.Empty);
                     file.WriteLine("{0}={1}", ForegroundPicturePathHeader, ForegroundPicturePath ?? string.Empty);
                     file.WriteLine("{0}={1}", ForegroundAnimationPathHeader, ForegroundAnimationPath ?? string.Empty);
@@ -355,6 +356,10 @@ namespace CaptureMe.Utilities
                         {
                             var canLocalSave = TrimSettingText(text, LocalSaveFunctionHeader);
                             CanLocalSave= (canLocalSave == "1");
+                        }
+                        else if (text.Contains(OrientationHeader))
+                        {
+                            IsPortrait = TrimSettingText(text, OrientationHeader) == "1";
                         }
                     }
                 }
