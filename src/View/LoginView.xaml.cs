@@ -8,7 +8,7 @@ namespace CaptureMe.View
     public partial class LoginView : UserControl
     {
         /// <summary>
-        /// Loads the empty grid declared in the XAML.
+        /// Loads the product key form declared in the XAML.
         /// </summary>
         public LoginView()
         {

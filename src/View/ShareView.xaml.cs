@@ -1,4 +1,3 @@
-using CaptureMe.Data;
 using CaptureMe.Utilities;
 using CaptureMe.ViewModel;
 using System;

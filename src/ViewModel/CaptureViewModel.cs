@@ -208,7 +208,7 @@ namespace CaptureMe.ViewModel
         public ForegroundItem SelectedForegroundPicture
         {
             get => _selectedForegroundPicture;
-            private set
+            set
             {
                 _selectedForegroundPicture = value;
                 if (value != null)
@@ -248,7 +248,7 @@ namespace CaptureMe.ViewModel
         public ForegroundItem SelectedForegroundAnimation
         {
             get => _selectedForegroundAnimation;
-            private set
+            set
             {
                 _selectedForegroundAnimation = value;
                 if (value != null)
