@@ -6,8 +6,9 @@ using System.Threading.Tasks;
 namespace CaptureMe.Utilities
 {
     /// <summary>
-    /// Renders the share clip with ffmpeg (found on PATH) off the UI thread. Each job calls back true
-    /// once the H.264 clip is at the output path, or false after logging why not.
+    /// Renders the share clip with ffmpeg (found on PATH) off the UI thread. Each job calls back, on
+    /// a worker thread, true once the H.264 clip is at the output path, or false after logging why
+    /// not.
     /// </summary>
     public class FFMpegManager
     {

@@ -178,7 +178,7 @@ namespace CaptureMe.ViewModel
                         this.EditVideoUri = new Uri(String.Format("file:///{0}", FFMpegManager.Current.EditVideoPath));
                         if (this.PlayAction != null)
                         {
-                            this.PlayAction(EditVideoUri);
+                            Application.Current.Dispatcher.BeginInvoke(this.PlayAction, EditVideoUri);
                         }
 
                         this.IsReady = true;

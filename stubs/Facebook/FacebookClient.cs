@@ -5,7 +5,8 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.Linq;
-using System.Net.Http;
+using System.Net;
+using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
@@ -76,9 +77,9 @@ namespace Facebook
         public object Get(string path)
         {
             var url = BuildUrl(GraphUrl + path.TrimStart('/'), new Dictionary<string, object> { { "access_token", AccessToken } });
-            using (var client = new HttpClient())
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
-                var json = client.GetStringAsync(url).Result;
+                var json = client.DownloadString(url);
                 return JsonConvert.DeserializeObject<ExpandoObject>(json, new ExpandoObjectConverter());
             }
         }
