@@ -159,9 +159,17 @@ namespace CaptureMe.Utilities
 					AppSecret = AppSecret
 				};
 
-				// This is a synchronous request that blocks until the profile comes back.
-				dynamic me = Client.Get("me");
-				Username = me.name;
+				// This is a synchronous request that blocks until the profile comes back. A failed
+				// request is logged and leaves the name unset; the login itself stands.
+				try
+				{
+					dynamic me = Client.Get("me");
+					Username = me.name;
+				}
+				catch (Exception ex)
+				{
+					LogManager.Current.Log(LogLevel.Error, "Failed to get facebook profile due to {0}.", ex);
+				}
 			}
 			else
 			{
@@ -190,11 +198,19 @@ namespace CaptureMe.Utilities
 				var cachePath = Environment.GetFolderPath(Environment.SpecialFolder.InternetCache);
 				if (System.IO.Directory.Exists(cachePath))
 				{
-					// Only files at the top of the cache folder are deleted; subfolders are left.
+					// Only files at the top of the cache folder are deleted; subfolders are left, and so
+					// is a file in use, which is logged.
 					string[] files = System.IO.Directory.GetFiles(cachePath);
 					foreach (string file in files)
 					{
-						System.IO.File.Delete(file);
+						try
+						{
+							System.IO.File.Delete(file);
+						}
+						catch (Exception ex)
+						{
+							LogManager.Current.Log(LogLevel.Debug, "Failed to delete cache file {0} due to {1}.", file, ex);
+						}
 					}
 				}
 

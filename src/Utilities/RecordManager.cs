@@ -126,7 +126,8 @@ namespace CaptureMe.Utilities
                     RecordItem recordItem;
                     lock (_syncLock)
                     {
-                        recordItem = _imageQueue.Dequeue();
+                        // The other worker may have taken the last item since the count was read.
+                        recordItem = _imageQueue.Count > 0 ? _imageQueue.Dequeue() : null;
                     }
                     if (recordItem != null)
                     {
@@ -155,12 +156,14 @@ namespace CaptureMe.Utilities
                 // For example, index 3 gives temp/record/record_3.png.
                 var fileName = Path.Combine(RecordFolderPath, string.Format("{0}_{1}.png", "record", recordItem.Index));
                 recordItem.Bitmap.Save(fileName, System.Drawing.Imaging.ImageFormat.Png);
-
-                recordItem.Bitmap.Dispose();
             }
             catch (Exception ex)
             {
                 LogManager.Current.Log(LogLevel.Debug, "Failed to save record file {0} due to {1}.", recordItem.Index, ex);
+            }
+            finally
+            {
+                recordItem.Bitmap.Dispose();
             }
         }
     }

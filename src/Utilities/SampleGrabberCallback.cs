@@ -27,9 +27,12 @@ namespace CaptureMe.Utilities
                 var stride = GetStride(width, PixelFormat.Format24bppRgb);
                 var bufferData = new byte[BufferLen];
                 Marshal.Copy(pBuffer, bufferData, 0, BufferLen);
-                var pinHandle = GCHandle.Alloc(bufferData, GCHandleType.Pinned);
-                var bitmap = new Bitmap(width, height, stride, PixelFormat.Format24bppRgb, pinHandle.AddrOfPinnedObject());
-                pinHandle.Free();
+                // The pixels are copied into memory that the bitmap owns, so the garbage collector
+                // cannot move them while the bitmap is turned or used.
+                var bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+                var bitmapData = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+                Marshal.Copy(bufferData, 0, bitmapData.Scan0, stride * height);
+                bitmap.UnlockBits(bitmapData);
                 if (rotation) { bitmap.RotateFlip(RotateFlipType.Rotate270FlipX); }
                 else { bitmap.RotateFlip(RotateFlipType.Rotate180FlipX); }
                 GrabCallback(bitmap);

@@ -209,7 +209,8 @@ namespace CaptureMe.Utilities
 
         /// <summary>
         /// Overwrites the whole file. Null strings are written as empty values and flags as "1" or
-        /// "0". Failures are logged and shown to the user rather than thrown.
+        /// "0". The e-mail text keeps to its one line: its backslashes and line breaks are written
+        /// as \\, \r and \n. Failures are logged and shown to the user rather than thrown.
         /// </summary>
         internal void Save()
         {
@@ -228,7 +229,7 @@ namespace CaptureMe.Utilities
                     file.WriteLine("{0}={1}", FtpPasswordHeader, FtpPassword ?? string.Empty);
 
                     file.WriteLine("{0}={1}", EmailSubjectHeader, EmailSubject ?? string.Empty);
-                    file.WriteLine("{0}={1}", EmailTextHeader, EmailText ?? string.Empty);
+                    file.WriteLine("{0}={1}", EmailTextHeader, (EmailText ?? string.Empty).Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n"));
 
                     file.WriteLine("{0}={1}", LocalSavePathHeader, LocalSavePath ?? string.Empty);
 
@@ -328,7 +329,7 @@ namespace CaptureMe.Utilities
                         }
                         else if (text.Contains(EmailTextHeader))
                         {
-                            EmailText = TrimSettingText(text, EmailTextHeader);
+                            EmailText = Regex.Replace(TrimSettingText(text, EmailTextHeader), @"\\([\\rn])", m => m.Groups[1].Value == "r" ? "\r" : m.Groups[1].Value == "n" ? "\n" : "\\");
                         }
                         else if (text.Contains(PrintFunctionHeader))
                         {
@@ -386,9 +387,9 @@ namespace CaptureMe.Utilities
             var devices = CameraManager.Current.GetDevices();
             if (devices != null && devices.Any())
             {
-                // Stores the device ClassID as text. With no device, CameraName stays null and is
-                // saved as an empty value.
-                CameraName = devices.First().ClassID.ToString();
+                // Stores the device name, which the capture and settings screens match on. With no
+                // device, CameraName stays null and is saved as an empty value.
+                CameraName = devices.First().Name;
             }
 
             EmailSubject = "CaptureMe";

@@ -26,7 +26,7 @@ namespace CaptureMe.Tests
             Assert.Equal("kiosk", settings.FtpUsername);
             Assert.Equal("secret", settings.FtpPassword);
             Assert.Equal("Hello", settings.EmailSubject);
-            Assert.Equal("Your picture", settings.EmailText);
+            Assert.Equal("Dear guest,\r\nyour picture from C:\\booth", settings.EmailText);
             Assert.Equal(SettingFile.SaveFolder, settings.LocalSavePath);
             Assert.True(settings.CanPrint);
             Assert.False(settings.CanEmail);
@@ -48,7 +48,7 @@ namespace CaptureMe.Tests
                 "qrcode.ftp.username=kiosk",
                 "qrcode.ftp.password=secret",
                 "email.subject=Hello",
-                "email.text=Your picture",
+                @"email.text=Dear guest,\r\nyour picture from C:\\booth",
                 "local.save=" + SettingFile.SaveFolder,
                 "print.enabled=1",
                 "email.enabled=0",

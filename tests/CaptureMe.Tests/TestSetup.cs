@@ -43,7 +43,7 @@ namespace CaptureMe.Tests
                     "qrcode.ftp.username=kiosk",
                     "qrcode.ftp.password=secret",
                     "email.subject=Hello",
-                    "email.text=Your picture",
+                    @"email.text=Dear guest,\r\nyour picture from C:\\booth",
                     "local.save=" + SaveFolder,
                     "print.enabled=1",
                     "email.enabled=0",
