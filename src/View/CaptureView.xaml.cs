@@ -58,6 +58,8 @@ namespace CaptureMe.View
         {
             // Setting this to false ends the display loop started in StartCamera.
             _isDisplaying = false;
+            // A camera that is still starting must not start for this view once it is unloaded.
+            CameraManager.Current.Initialized -= OnCameraManagerInitialized;
 
             if (CameraManager.Current.IsInitialized)
                 CameraManager.Current.Stop();
@@ -134,9 +136,10 @@ namespace CaptureMe.View
                     try
                     {
                         // Takes one local copy, so the same frame is both displayed and queued for
-                        // recording.
+                        // recording, and clears it, so each frame is shown and queued once.
                         var lastBitmap = LastBitmap;
                         if (lastBitmap == null) continue;
+                        LastBitmap = null;
 
                         System.Windows.Media.Imaging.BitmapImage imageSource = lastBitmap.ToImageSource();
                         if (imageSource == null) continue;
@@ -154,8 +157,9 @@ namespace CaptureMe.View
                         if (RecordManager.Current.IsRecording)
                             RecordManager.Current.Enqueue(lastBitmap);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        LogManager.Current.Log(LogLevel.Error, "Failed to show camera frame due to {0}.", ex);
                     }
                    
                 }

@@ -162,8 +162,8 @@ namespace CaptureMe.View
             {
                 using (var stream = Application.GetResourceStream(new Uri("/CaptureMe;component/Resources/rotate_t_icon.png", UriKind.Relative)).Stream)
                 {
-                    var rotateBitmap = new System.Drawing.Bitmap(stream);
-                    var resizedRotate = CursorHelper.Resize(rotateBitmap, 0.5);
+                    using var rotateBitmap = new System.Drawing.Bitmap(stream);
+                    using var resizedRotate = CursorHelper.Resize(rotateBitmap, 0.5);
                     RotateTCursor = CursorHelper.InternalCreateCursor(resizedRotate, resizedRotate.Width / 2, resizedRotate.Height / 2);
                 }
             }

@@ -104,6 +104,8 @@ namespace CaptureMe.View
                 vm.FacebookLogoutAction = null;
             }
 
+            // An open login or logout window is closed with the view rather than left behind.
+            this.FacebookWindow?.Close();
             ResetFacebookWindow();
         }
 
@@ -178,7 +180,9 @@ namespace CaptureMe.View
 
             this.LoginCallbackAcion = callbackAction;
             // The window must exist before the handler is attached, which is why
-            // CheckFacebookWindow runs first.
+            // CheckFacebookWindow runs first. A window still open from an earlier request already
+            // has it, so it is detached first and attached once.
+            this.FacebookWebBrowser.Navigated -= OnFacebookWebBrowserLoginNavigated;
             this.FacebookWebBrowser.Navigated += OnFacebookWebBrowserLoginNavigated;
 
             Uri loginUri = Utilities.FacebookManager.Current.GetLoginUri();
@@ -191,6 +195,7 @@ namespace CaptureMe.View
             CheckFacebookWindow();
 
             this.LogoutCallbackAcion = callbackAction;
+            this.FacebookWebBrowser.Navigated -= OnFacebookWebBrowserLogoutNavigated;
             this.FacebookWebBrowser.Navigated += OnFacebookWebBrowserLogoutNavigated;
 
             Uri loginUri = Utilities.FacebookManager.Current.GetLogoutUri();

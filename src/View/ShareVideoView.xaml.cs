@@ -19,8 +19,8 @@ namespace CaptureMe.View
         #region Private Properties
 
         /// <summary>
-        /// A new element is created on each Play call. It is released when it leaves the visual
-        /// tree.
+        /// A new element is created on each Play call and replaces the one before. It is released
+        /// when it leaves the visual tree.
         /// </summary>
         private MediaElement MediaPlayer { get; set; }
 
@@ -138,12 +138,14 @@ namespace CaptureMe.View
             MediaPlayer.Stretch = System.Windows.Media.Stretch.Uniform;
             MediaPlayer.Source = videoUri;
 
+            // The earlier element leaves the tree, so its Unloaded stops it and detaches its handlers.
+            this.MediaPlacement.Children.Clear();
             this.MediaPlacement.Children.Add(MediaPlayer);
         }
 
         private void OnMediaLoaded(object sender, RoutedEventArgs e)
         {
-            MediaPlayer.Play();
+            ((MediaElement)sender).Play();
         }
 
         private void OnMediaOpened(object sender, RoutedEventArgs e)
@@ -155,8 +157,9 @@ namespace CaptureMe.View
         /// </summary>
         private void OnMediaEnded(object sender, RoutedEventArgs e)
         {
-            MediaPlayer.Stop();
-            MediaPlayer.Play();
+            var mediaPlayer = (MediaElement)sender;
+            mediaPlayer.Stop();
+            mediaPlayer.Play();
         }
 
         /// <summary>
@@ -172,18 +175,23 @@ namespace CaptureMe.View
 
         /// <summary>
         /// Runs when the element leaves the visual tree. Playback stops and every handler is
-        /// detached before the reference is dropped.
+        /// detached before the reference is dropped. The sender is used, since MediaPlayer may
+        /// already be a newer element or null.
         /// </summary>
         private void OnMediaUnloaded(object sender, RoutedEventArgs e)
         {
-            MediaPlayer.Stop();
+            var mediaPlayer = (MediaElement)sender;
+            mediaPlayer.Stop();
 
-            MediaPlayer.MediaOpened -= OnMediaOpened;
-            MediaPlayer.MediaEnded -= OnMediaEnded;
-            MediaPlayer.MediaFailed -= OnMediaFailed;
-            MediaPlayer.Loaded -= OnMediaLoaded;
-            MediaPlayer.Unloaded -= OnMediaUnloaded;
-            MediaPlayer = null;
+            mediaPlayer.MediaOpened -= OnMediaOpened;
+            mediaPlayer.MediaEnded -= OnMediaEnded;
+            mediaPlayer.MediaFailed -= OnMediaFailed;
+            mediaPlayer.Loaded -= OnMediaLoaded;
+            mediaPlayer.Unloaded -= OnMediaUnloaded;
+            if (MediaPlayer == mediaPlayer)
+            {
+                MediaPlayer = null;
+            }
         }
 
         /// <summary>
