@@ -41,12 +41,15 @@ namespace CaptureMe.ViewModel
         /// </summary>
         private void OnRestartTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            TimeLeftSecond = TimeLeftSecond - 1;
-            if (TimeLeftSecond == 10 || TimeLeftSecond == 5)
+            // One atomic step, so a Ping from the UI thread in between is not overwritten, and the
+            // checks below see the value this tick made.
+            var timeLeftSecond = System.Threading.Interlocked.Decrement(ref _timeLeftSecond);
+            OnPropertyChanged(nameof(TimeLeftSecond));
+            if (timeLeftSecond == 10 || timeLeftSecond == 5)
             {
-                MessageManager.Current.Show(string.Format(Resources.TimeLeft, TimeLeftSecond));
+                MessageManager.Current.Show(string.Format(Resources.TimeLeft, timeLeftSecond));
             }
-            if (TimeLeftSecond == 0)
+            if (timeLeftSecond == 0)
             {
                 StopTimer();
 

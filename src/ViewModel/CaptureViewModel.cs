@@ -122,7 +122,7 @@ namespace CaptureMe.ViewModel
             {
                 // Null-path items never reach the cache, because the capture handlers store a
                 // selection only while its overlay image is shown.
-                if (CacheForegroundItem.FilePath.Contains("gif"))
+                if (Path.GetExtension(CacheForegroundItem.FilePath).ToLower() == ".gif")
                 {
                     SelectedForegroundAnimation = CacheForegroundItem;
                 }

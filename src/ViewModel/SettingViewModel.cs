@@ -467,9 +467,8 @@ namespace CaptureMe.ViewModel
                 // The timer is stopped for as long as the modal folder dialog is open and
                 // restarted once it returns.
                 StopTimer();
-                // Cancelling assigns null through the setter, which saves it and so clears the
-                // stored path.
-                ForegroundPicturePath = SelectFolder();
+                // Cancelling keeps the stored path.
+                ForegroundPicturePath = SelectFolder() ?? ForegroundPicturePath;
                 RestartTimer();
             }
             catch (Exception ex)
@@ -489,8 +488,8 @@ namespace CaptureMe.ViewModel
             try
             {
                 StopTimer();
-                // Cancelling assigns null and saves it, the same as for the picture folder.
-                ForegroundAnimationPath = SelectFolder();
+                // Cancelling keeps the stored path, the same as for the picture folder.
+                ForegroundAnimationPath = SelectFolder() ?? ForegroundAnimationPath;
                 RestartTimer();
             }
             catch (Exception ex)
@@ -510,8 +509,8 @@ namespace CaptureMe.ViewModel
             try
             {
                 StopTimer();
-                // Cancelling assigns null and saves it, the same as for the picture folder.
-                LocalSavePath = SelectFolder();
+                // Cancelling keeps the stored path, the same as for the picture folder.
+                LocalSavePath = SelectFolder() ?? LocalSavePath;
                 RestartTimer();
             }
             catch (Exception ex)
@@ -719,7 +718,7 @@ namespace CaptureMe.ViewModel
 
         /// <summary>
         /// Returns null when the dialog is not confirmed or the chosen path is blank. Callers
-        /// assign that null as it is.
+        /// then keep the path they had.
         /// </summary>
         private string SelectFolder()
         {

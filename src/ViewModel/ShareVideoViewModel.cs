@@ -125,8 +125,9 @@ namespace CaptureMe.ViewModel
                 LogManager.Current.Log(LogLevel.Debug, "Failed to delete edit video path due to {0}.", ex);
             }
 
-            // With Data null, a Finished event arriving after Close makes InitPostEdit return
-            // without rendering.
+            // Unsubscribed, so a later Init subscribes once. With Data null, a render that is
+            // still running when Close comes is not shown.
+            RecordManager.Current.Finished -= this.OnRecordFinished;
             this.EditVideoUri = null;
             this.Data = null;
             this.IsReady = false;
@@ -171,8 +172,20 @@ namespace CaptureMe.ViewModel
                 return;
             }
 
+            var data = this.Data;
             Action<bool> action = p =>
                 {
+                    // The screen was closed, or opened for another capture, while the clip rendered.
+                    // A closed screen leaves no clip behind.
+                    if (this.Data != data)
+                    {
+                        if (this.Data == null)
+                        {
+                            File.Delete(FFMpegManager.Current.EditVideoPath);
+                        }
+                        return;
+                    }
+
                     if (p)
                     {
                         this.EditVideoUri = new Uri(String.Format("file:///{0}", FFMpegManager.Current.EditVideoPath));

@@ -30,10 +30,10 @@ namespace CaptureMe.ViewModel
             try
             {
                 // Any failure while loading the cursor is only logged, and EraseCursor stays null.
-                var stream = Application.GetResourceStream(new Uri("/CaptureMe;component/Resources/eraser_cursor.png", UriKind.Relative)).Stream;
-                var bitmap = new System.Drawing.Bitmap(stream);
+                using var stream = Application.GetResourceStream(new Uri("/CaptureMe;component/Resources/eraser_cursor.png", UriKind.Relative)).Stream;
+                using var bitmap = new System.Drawing.Bitmap(stream);
 
-                var c = CursorHelper.Resize(bitmap, 1);
+                using var c = CursorHelper.Resize(bitmap, 1);
                 // The hotspot is the image centre, so a 64×64 cursor uses (32, 32) and erasing
                 // happens under the middle of the icon.
                 this.EraseCursor = CursorHelper.InternalCreateCursor(c, c.Width / 2, c.Height / 2);
@@ -178,7 +178,7 @@ namespace CaptureMe.ViewModel
         }
 
         /// <summary>
-        /// Resets every pen flag, the eraser colour, both panels and the sticker selection, so the
+        /// Resets every pen flag, the eraser and its colour, both panels and the sticker selection, so the
         /// next session starts with no tool active.
         /// </summary>
         protected override void Close()
@@ -211,6 +211,7 @@ namespace CaptureMe.ViewModel
             this.IsDrawBlue = false;
             this.IsDrawRed = false;
             this.CanDraw = false;
+            this.CanErase = false;
             this.DrawingColor = Brushes.Transparent;
 
             this.IsStickerPanelOpen = false;
