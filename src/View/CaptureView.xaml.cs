@@ -123,9 +123,10 @@ namespace CaptureMe.View
                     return;
                 }
 
+                // Every DropCount-th frame is dropped, not only the first.
+                currentCount = 0;
                 if (++currentFrameCount != DropFrameCount) return;
 
-                currentCount = 0;
                 currentFrameCount = 0;
             });
 

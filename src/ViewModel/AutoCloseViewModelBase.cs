@@ -49,7 +49,7 @@ namespace CaptureMe.ViewModel
             {
                 MessageManager.Current.Show(string.Format(Resources.TimeLeft, timeLeftSecond));
             }
-            if (timeLeftSecond == 0)
+            if (timeLeftSecond <= 0)
             {
                 StopTimer();
 
@@ -69,7 +69,7 @@ namespace CaptureMe.ViewModel
         internal void RestartTimer()
         {
             // Integer division: 30500 ms gives 30 seconds. A setting under 1000 gives 0, so the
-            // first tick reaches -1 and the 0 check never matches.
+            // first tick reaches -1, which ends the countdown.
             TimeLeftSecond = SettingManager.Current.RestartTimeMillisecond / 1000;
             _restartTimer.Start();
         }

@@ -320,7 +320,7 @@ namespace CaptureMe.ViewModel
             timer.Elapsed += (object sender,ElapsedEventArgs args) =>
             {
                 SnapshotCountDown -= 1;
-                if (SnapshotCountDown == 0)
+                if (SnapshotCountDown <= 0)
                 {
                     timer.Stop();
                     timer.Dispose();
@@ -330,7 +330,8 @@ namespace CaptureMe.ViewModel
             };
 
             IsHideControlPanel = true;
-            // Whole seconds: 3500 ms gives 3, so the capture happens on the third tick.
+            // Whole seconds: 3500 ms gives 3, so the capture happens on the third tick; under
+            // 1000 ms gives 0, and it happens on the first.
             SnapshotCountDown = SettingManager.Current.SnapshotCountdownTimeMillisecond / 1000;
             timer.Start();
         }
@@ -351,7 +352,7 @@ namespace CaptureMe.ViewModel
             timer.Elapsed += (object sender,ElapsedEventArgs args) =>
             {
                 SnapshotCountDown -= 1;
-                if (SnapshotCountDown == 0)
+                if (SnapshotCountDown <= 0)
                 {
                     StartRecord();
                     timer.Stop();
@@ -381,7 +382,7 @@ namespace CaptureMe.ViewModel
                 {
                     RecordCountDown = countDown;
                 }));
-                if (countDown == 0)
+                if (countDown <= 0)
                 {
                     RecordManager.Current.RequestEndRecord();
                     timer.Stop();
