@@ -46,7 +46,7 @@ namespace CaptureMe.Utilities
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "cnf"); }
         }
 
-        public string SettingFIlePath
+        public string SettingFilePath
         {
             get { return Path.Combine(SettingFolderPath, "Setting.txt"); }
         }
@@ -188,7 +188,7 @@ namespace CaptureMe.Utilities
         /// </summary>
         private SettingManager()
         {
-            if (!File.Exists(SettingFIlePath))
+            if (!File.Exists(SettingFilePath))
             {
                 Init();
             }
@@ -217,7 +217,7 @@ namespace CaptureMe.Utilities
             try
             {
                 CheckExist();
-                using (var file = new StreamWriter(SettingFIlePath, false))
+                using (var file = new StreamWriter(SettingFilePath, false))
                 {
                     file.WriteLine("{0}={1}", OrientationHeader, IsPortrait ? "1" : "0");
                     file.WriteLine("{0}={1}", CameraNameHeader, CameraName ?? string.Empty);
@@ -251,7 +251,7 @@ namespace CaptureMe.Utilities
         {
             try
             {
-                using (var file = new StreamReader(SettingFIlePath))
+                using (var file = new StreamReader(SettingFilePath))
                 {
                     while (!file.EndOfStream)
                     {
