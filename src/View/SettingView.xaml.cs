@@ -21,8 +21,8 @@ namespace CaptureMe.View
         /// Set by LoginFacebook and used once, when the login page reports a result. It is cleared
         /// after the call so a later navigation cannot fire it again.
         /// </summary>
-        private Action<bool> LoginCallbackAcion { get; set; }
-        private Action<bool> LogoutCallbackAcion { get; set; }
+        private Action<bool> LoginCallbackAction { get; set; }
+        private Action<bool> LogoutCallbackAction { get; set; }
         /// <summary>
         /// Created on demand by CheckFacebookWindow. Set back to null when the window closes or the
         /// view unloads, so the next request builds a fresh window.
@@ -178,7 +178,7 @@ namespace CaptureMe.View
         {
             CheckFacebookWindow();
 
-            this.LoginCallbackAcion = callbackAction;
+            this.LoginCallbackAction = callbackAction;
             // The window must exist before the handler is attached, which is why
             // CheckFacebookWindow runs first. A window still open from an earlier request already
             // has it, so it is detached first and attached once.
@@ -194,12 +194,12 @@ namespace CaptureMe.View
         {
             CheckFacebookWindow();
 
-            this.LogoutCallbackAcion = callbackAction;
+            this.LogoutCallbackAction = callbackAction;
             this.FacebookWebBrowser.Navigated -= OnFacebookWebBrowserLogoutNavigated;
             this.FacebookWebBrowser.Navigated += OnFacebookWebBrowserLogoutNavigated;
 
-            Uri loginUri = Utilities.FacebookManager.Current.GetLogoutUri();
-            FacebookWebBrowser.Navigate(loginUri);
+            Uri logoutUri = Utilities.FacebookManager.Current.GetLogoutUri();
+            FacebookWebBrowser.Navigate(logoutUri);
             FacebookWindow.Show();
         }
 
@@ -210,7 +210,7 @@ namespace CaptureMe.View
             bool hasResult = Utilities.FacebookManager.Current.ParseLoginCallback(e.Uri);
             if (hasResult)
             {
-                if (this.LoginCallbackAcion != null)
+                if (this.LoginCallbackAction != null)
                 {
                     // The callback always receives true. A failed or abandoned login never calls
                     // it.
@@ -220,8 +220,8 @@ namespace CaptureMe.View
                         // handlers. The callback field is left alone by that reset, so it can
                         // still be called next.
                         this.FacebookWindow.Close();
-                        this.LoginCallbackAcion(true);
-                        this.LoginCallbackAcion = null;
+                        this.LoginCallbackAction(true);
+                        this.LoginCallbackAction = null;
                     });
                 }
             }
@@ -232,13 +232,13 @@ namespace CaptureMe.View
             bool hasResult = Utilities.FacebookManager.Current.ParseLogoutCallback(e.Uri);
             if (hasResult)
             {
-                if (this.LogoutCallbackAcion != null)
+                if (this.LogoutCallbackAction != null)
                 {
                     InvokeOnUIThread(() =>
                     {
                         this.FacebookWindow.Close();
-                        this.LogoutCallbackAcion(true);
-                        this.LogoutCallbackAcion = null;
+                        this.LogoutCallbackAction(true);
+                        this.LogoutCallbackAction = null;
                     });
                 }
             }
