@@ -588,10 +588,10 @@ namespace CaptureMe.ViewModel
             {
                 StopTimer();
 
-                FacebookLoginAction.Invoke(isSucessfully =>
+                FacebookLoginAction.Invoke(isSuccessful =>
                 {
                     // On failure the shown id is left as it was, but the timer is still restarted.
-                    if (isSucessfully)
+                    if (isSuccessful)
                     {
                         FacebookId = FacebookManager.Current.Username;
                     }
@@ -615,7 +615,7 @@ namespace CaptureMe.ViewModel
             {
                 StopTimer();
 
-                FacebookLogoutAction.Invoke(isSucessfully =>
+                FacebookLogoutAction.Invoke(isSuccessful =>
                 {
                     // The id is cleared whatever the success flag is, and the timer restarts
                     // either way.

@@ -145,10 +145,10 @@ namespace CaptureMe.ViewModel
             return false;
         }
 
-        protected override KeyValuePair<string, string> GetFtpFilePath(out Boolean isSucessful)
+        protected override KeyValuePair<string, string> GetFtpFilePath(out Boolean isSuccessful)
         {
             // On failure both parts of the returned pair are null and this stays false.
-            isSucessful = false;
+            isSuccessful = false;
             if (this.GetEditImageFunc != null)
             {
                 this.EditedImage = this.GetEditImageFunc();
@@ -159,7 +159,7 @@ namespace CaptureMe.ViewModel
                 var fileName = GetFileName(".jpg");
                 var filePath = Path.Combine(SettingManager.Current.TempFolderPath, fileName);
                 this.EditedImage.Save(filePath, new JpegBitmapEncoder());
-                isSucessful = true;
+                isSuccessful = true;
 
                 return new KeyValuePair<string, string>(filePath, fileName);
             }
