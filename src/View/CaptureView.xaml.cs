@@ -107,7 +107,7 @@ namespace CaptureMe.View
             int currentCount = 0;
             int initDropCount = 0;
             _isDisplaying = true;
-            CameraManager.Current.Start(p =>
+            CameraManager.Current.Start(bitmap =>
             {
                 if (initDropCount < InitDropCount)
                 {
@@ -119,7 +119,7 @@ namespace CaptureMe.View
                 {
                     // Only the newest frame is kept. Frames that arrive faster than the loop
                     // renders are overwritten.
-                    LastBitmap = p;
+                    LastBitmap = bitmap;
                     return;
                 }
 

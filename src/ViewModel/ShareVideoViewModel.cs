@@ -173,7 +173,7 @@ namespace CaptureMe.ViewModel
             }
 
             var data = this.Data;
-            Action<bool> action = p =>
+            Action<bool> action = isSuccessful =>
                 {
                     // The screen was closed, or opened for another capture, while the clip rendered.
                     // A closed screen leaves no clip behind.
@@ -186,7 +186,7 @@ namespace CaptureMe.ViewModel
                         return;
                     }
 
-                    if (p)
+                    if (isSuccessful)
                     {
                         this.EditVideoUri = new Uri(String.Format("file:///{0}", FFMpegManager.Current.EditVideoPath));
                         if (this.PlayAction != null)

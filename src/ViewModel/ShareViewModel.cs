@@ -33,10 +33,10 @@ namespace CaptureMe.ViewModel
                 using var stream = Application.GetResourceStream(new Uri("/CaptureMe;component/Resources/eraser_cursor.png", UriKind.Relative)).Stream;
                 using var bitmap = new System.Drawing.Bitmap(stream);
 
-                using var c = CursorHelper.Resize(bitmap, 1);
+                using var cursorBitmap = CursorHelper.Resize(bitmap, 1);
                 // The hotspot is the image centre, so a 64×64 cursor uses (32, 32) and erasing
                 // happens under the middle of the icon.
-                this.EraseCursor = CursorHelper.InternalCreateCursor(c, c.Width / 2, c.Height / 2);
+                this.EraseCursor = CursorHelper.InternalCreateCursor(cursorBitmap, cursorBitmap.Width / 2, cursorBitmap.Height / 2);
             }
             catch (Exception ex)
             {
@@ -61,13 +61,13 @@ namespace CaptureMe.ViewModel
         /// </summary>
         private void OnCurrentStickerMoving(Object sender, EventArgs e)
         {
-            var v = sender as MovableImageView;
-            if (v == null)
+            var sticker = sender as MovableImageView;
+            if (sticker == null)
             {
                 return;
             }
 
-            if (v.IsMoving)
+            if (sticker.IsMoving)
             {
                 this.StopTimer();
             }
@@ -79,17 +79,17 @@ namespace CaptureMe.ViewModel
 
         private void OnMovableImageSelected(object sender, EventArgs e)
         {
-            var v = sender as MovableImageView;
-            if (v == null)
+            var sticker = sender as MovableImageView;
+            if (sticker == null)
             {
                 return;
             }
 
             // Reassigning the same view would make the setter deselect it and re-hook its Moving
             // handler, so only a different view is assigned.
-            if (!Object.ReferenceEquals(this.CurrentSticker, v))
+            if (!Object.ReferenceEquals(this.CurrentSticker, sticker))
             {
-                this.CurrentSticker = v;
+                this.CurrentSticker = sticker;
             }
         }
 
@@ -235,11 +235,11 @@ namespace CaptureMe.ViewModel
         {
             try
             {
-                var v = Path.Combine(SettingManager.Current.TempFolderPath, this.GetFileName(".jpg"));
-                this.EditedImage.Save(v, new JpegBitmapEncoder());
+                var filePath = Path.Combine(SettingManager.Current.TempFolderPath, this.GetFileName(".jpg"));
+                this.EditedImage.Save(filePath, new JpegBitmapEncoder());
 
-                this._tempFileList.Add(v);
-                return v;
+                this._tempFileList.Add(filePath);
+                return filePath;
             }
             catch (Exception ex)
             {
