@@ -21,7 +21,7 @@ namespace CaptureMe.Utilities
             {
                 // The screen counts as portrait when it is taller than wide, which picks the
                 // 270-degree turn; otherwise the turn is 180. Both are flipped across X.
-                var rotation = SystemParameters.PrimaryScreenWidth < SystemParameters.PrimaryScreenHeight;
+                var isPortrait = SystemParameters.PrimaryScreenWidth < SystemParameters.PrimaryScreenHeight;
                 var width = 1920;
                 var height = 1080;
                 var stride = GetStride(width, PixelFormat.Format24bppRgb);
@@ -33,7 +33,7 @@ namespace CaptureMe.Utilities
                 var bitmapData = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
                 Marshal.Copy(bufferData, 0, bitmapData.Scan0, stride * height);
                 bitmap.UnlockBits(bitmapData);
-                if (rotation) { bitmap.RotateFlip(RotateFlipType.Rotate270FlipX); }
+                if (isPortrait) { bitmap.RotateFlip(RotateFlipType.Rotate270FlipX); }
                 else { bitmap.RotateFlip(RotateFlipType.Rotate180FlipX); }
                 GrabCallback(bitmap);
                 return 0;

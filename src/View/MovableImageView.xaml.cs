@@ -587,8 +587,8 @@ namespace CaptureMe.View
         /// </summary>
         private void OnRotateMouseDown(object sender, MouseButtonEventArgs e)
         {
-            var rectangle = sender as Grid;
-            if (rectangle != null)
+            var grid = sender as Grid;
+            if (grid != null)
             {
                 MouseMove += OnRotateMouseMove;
                 MouseUp += OnRotateMouseUp;
@@ -598,7 +598,7 @@ namespace CaptureMe.View
                     return;
                 }
                 LastPoint = e.GetPosition(parent);
-                LastTag = rectangle.Tag.ToString();
+                LastTag = grid.Tag.ToString();
                 switch (LastTag)
                 {
                     case "LT":
@@ -670,8 +670,8 @@ namespace CaptureMe.View
 
         private void OnRotateTouchDown(object sender, TouchEventArgs e)
         {
-            var rectangle = sender as Grid;
-            if (rectangle != null)
+            var grid = sender as Grid;
+            if (grid != null)
             {
                 TouchMove += OnRotateTouchMove;
                 TouchUp += OnRotateTouchUp;
@@ -681,7 +681,7 @@ namespace CaptureMe.View
                     return;
                 }
                 LastPoint = e.GetTouchPoint(parent).Position;
-                LastTag = rectangle.Tag.ToString();
+                LastTag = grid.Tag.ToString();
                 switch (LastTag)
                 {
                     case "LT":
