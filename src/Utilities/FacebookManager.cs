@@ -242,8 +242,7 @@ namespace CaptureMe.Utilities
 				{ "picture", photoUrl },
 			};
 
-			var url = Client.GetDialogUrl("feed", parameters);
-			return url;
+			return Client.GetDialogUrl("feed", parameters);
 		}
 
 		/// <summary>
@@ -259,8 +258,7 @@ namespace CaptureMe.Utilities
 				{ "link", videoUrl },
 			};
 
-			var url = Client.GetDialogUrl("feed", parameters);
-			return url;
+			return Client.GetDialogUrl("feed", parameters);
 		}
 
 		#endregion

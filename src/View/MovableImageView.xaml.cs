@@ -271,9 +271,8 @@ namespace CaptureMe.View
             {
                 return; 
             }
-            var currentPoint = newPoint;
-            var deltaX = currentPoint.X - LastPoint.X;
-            var deltaY = currentPoint.Y - LastPoint.Y;
+            var deltaX = newPoint.X - LastPoint.X;
+            var deltaY = newPoint.Y - LastPoint.Y;
             var left = Canvas.GetLeft(this);
             var top = Canvas.GetTop(this);
             var newLeft = left + deltaX;
@@ -425,9 +424,8 @@ namespace CaptureMe.View
             {
                 return;
             }
-            var currentPoint = newPoint;
-            var deltaX = currentPoint.X - LastPoint.X;
-            var deltaY = currentPoint.Y - LastPoint.Y;
+            var deltaX = newPoint.X - LastPoint.X;
+            var deltaY = newPoint.Y - LastPoint.Y;
             var newWidth = Width;
             var newHeight = Height;
             if (tag == "RB")

@@ -705,7 +705,7 @@ namespace CaptureMe.ViewModel
             {
                 // Matches on the device name against the stored CameraName. The comparison is
                 // case-sensitive and needs an exact match.
-                var selectDevice = devices.FirstOrDefault(p => p.Name.ToString() == SettingManager.Current.CameraName);
+                var selectDevice = devices.FirstOrDefault(p => p.Name == SettingManager.Current.CameraName);
                 // Falls back to the first device when no name matches. A null or empty device list
                 // leaves the current selection unchanged.
                 SelectedCaptureDevice = selectDevice ?? devices[0];

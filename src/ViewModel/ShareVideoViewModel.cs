@@ -239,9 +239,7 @@ namespace CaptureMe.ViewModel
 
         protected override Uri GenFacebookDialogUri(string fileName)
         {
-            var qr = this.GenerateQRCodeURL(fileName);
-
-            return FacebookManager.Current.GetShareVideoUrl(qr);
+            return FacebookManager.Current.GetShareVideoUrl(this.GenerateQRCodeURL(fileName));
         }
 
         #endregion

@@ -172,9 +172,7 @@ namespace CaptureMe.ViewModel
 
         protected override Uri GenFacebookDialogUri(string fileName)
         {
-            var qr = this.GenerateQRCodeURL(fileName);
-
-            return FacebookManager.Current.GetSharePhotoUrl(qr);
+            return FacebookManager.Current.GetSharePhotoUrl(this.GenerateQRCodeURL(fileName));
         }
 
         /// <summary>
