@@ -13,8 +13,8 @@ namespace CaptureMe.Utilities
     /// </summary>
     public class CameraManager
     {
-        private const int FrameWidth = 1920;
-        private const int FrameHeight = 1080;
+        internal const int FrameWidth = 1920;
+        internal const int FrameHeight = 1080;
 
         private static readonly CameraManager Instance = new CameraManager();
 

@@ -22,8 +22,8 @@ namespace CaptureMe.Utilities
                 // The screen counts as portrait when it is taller than wide, which picks the
                 // 270-degree turn; otherwise the turn is 180. Both are flipped across X.
                 var isPortrait = SystemParameters.PrimaryScreenWidth < SystemParameters.PrimaryScreenHeight;
-                var width = 1920;
-                var height = 1080;
+                var width = CameraManager.FrameWidth;
+                var height = CameraManager.FrameHeight;
                 var stride = GetStride(width, PixelFormat.Format24bppRgb);
                 var bufferData = new byte[BufferLen];
                 Marshal.Copy(pBuffer, bufferData, 0, BufferLen);
