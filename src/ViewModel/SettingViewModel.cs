@@ -37,7 +37,7 @@ namespace CaptureMe.ViewModel
         private bool _isInitialized = false;
 
         private OrientationOption _selectedOrientation;
-        private DsDevice[] _captureDevicesOptions;
+        private DsDevice[] _captureDeviceOptions;
         private DsDevice _selectedCaptureDevice;
 
         private string _foregroundPicturePath;
@@ -90,10 +90,10 @@ namespace CaptureMe.ViewModel
 
         public DsDevice[] CaptureDeviceOptions
         {
-            get { return _captureDevicesOptions; }
+            get { return _captureDeviceOptions; }
             private set
             {
-                _captureDevicesOptions = value;
+                _captureDeviceOptions = value;
 
                 OnPropertyChanged(nameof(CaptureDeviceOptions));
             }
@@ -482,8 +482,8 @@ namespace CaptureMe.ViewModel
         #region SelectForegroundAnimationPathCommand
 
         private ICommand _selectForegroundAnimationPathCommand;
-        public ICommand SelectForegroundAnimationPathCommand => _selectForegroundAnimationPathCommand ?? (_selectForegroundAnimationPathCommand = new RelayCommand(OnCommandSelectForegroundAnimation));
-        private void OnCommandSelectForegroundAnimation(object param)
+        public ICommand SelectForegroundAnimationPathCommand => _selectForegroundAnimationPathCommand ?? (_selectForegroundAnimationPathCommand = new RelayCommand(OnCommandSelectForegroundAnimationPath));
+        private void OnCommandSelectForegroundAnimationPath(object param)
         {
             try
             {
